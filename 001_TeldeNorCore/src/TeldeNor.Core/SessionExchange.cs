@@ -94,21 +94,21 @@ public sealed class SessionExchange(
                 if (read == 0) break;
                 digest.AppendData(buffer, 0, read);
                 await SendAsync(Kind.Chunk, PacketFor(offer.Id, buffer.AsSpan(0, read)), linked.Token).ConfigureAwait(false); sent += read;
-                TransferChanged?.Invoke(current with { Phase = TransferPhase.Active, Processed = sent });
+                TransferChanged?.Invoke(current with { Phase = TransferPhase.Active, Bytes = sent });
                 Percent(toClipboard ? "Файл буфера" : "Файл", sent, length, ref previous);
             }
             if (sent != length) throw new InvalidDataException("Файл изменился во время передачи.");
             await send([(byte)Kind.Finish, .. digest.GetCurrentHash()], linked.Token).ConfigureAwait(false);
             if (!await transfer.Saved.Task.WaitAsync(linked.Token).ConfigureAwait(false))
                 throw new InvalidDataException("Проверка целостности на получателе не пройдена.");
-            TransferChanged?.Invoke(current with { Phase = TransferPhase.Saved, Processed = sent });
+            TransferChanged?.Invoke(current with { Phase = TransferPhase.Saved, Bytes = sent });
             Progress?.Invoke(toClipboard
                 ? clipboardImage ? "Картинка передана получателю." : $"«{offer.Name}» передан получателю."
                 : $"«{offer.Name}» сохранён получателем.");
         }
         catch (OperationCanceledException)
         {
-            TransferChanged?.Invoke(current with { Phase = TransferPhase.Cancelled, Processed = sent });
+            TransferChanged?.Invoke(current with { Phase = TransferPhase.Cancelled, Bytes = sent });
             if (Available)
                 await SendAsync(Kind.Cancel, PacketFor(offer.Id)).ConfigureAwait(false);
             throw;
@@ -121,7 +121,7 @@ public sealed class SessionExchange(
                     failure.InnerException is EndOfStreamException or SocketException or IOException
                     ? TransferPhase.ConnectionLost
                     : TransferPhase.Failed,
-                Processed = sent
+                Bytes = sent
             });
             throw;
         }

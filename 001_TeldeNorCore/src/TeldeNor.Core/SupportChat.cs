@@ -16,6 +16,8 @@ public sealed record ChatSummary(
     public string IncomingName => SenderIdentity.OptionalLabel(ViewerSender) ?? "Входящий диалог";
 }
 
+public sealed record ChatRow(ChatSummary Summary, bool Incoming, bool Unread);
+
 public sealed record ChatConversation(
     string Id,
     string DeviceId,

@@ -41,7 +41,7 @@ public sealed class Viewer : IDisposable {
     Relay.ValidateCredential(credential);
     using var setup = CancellationTokenSource.CreateLinkedTokenSource(lifetime);
     setup.CancelAfter(TimeSpan.FromSeconds(15));
-    using var ws = await Relay.ConnectAsync(endpoint, "viewer", id, listenerToken: null, clientVersion: null,
+    using var ws = await Relay.ConnectAsync(endpoint, "viewer", id, key: null, fingerprint: null,
                                             setup.Token, sender).ConfigureAwait(false);
     byte[] header = await Relay.ReadHeaderAsync(ws, setup.Token, 33).ConfigureAwait(false);
     if (header.Length != 33 || header[0] != 0)
@@ -94,7 +94,7 @@ public sealed class Viewer : IDisposable {
         await writer.WaitAsync(token).ConfigureAwait(false);
         try { await Wire.WriteAsync(tls, Message.Exchange, bytes, linked.Token).ConfigureAwait(false); }
         finally { writer.Release(); }
-      }, linked.Token, offer: Access == Access.Control, answer: true);
+      }, linked.Token, allowTransfers: Access == Access.Control, allowMonitors: true);
       Exchange = exchange;
       ready(Access);
       await exchange.ProbeAsync().ConfigureAwait(false);

@@ -97,4 +97,4 @@ public sealed record SenderIdentity(string Name, string Device)
 }
 
 public sealed record OfferedFile(Guid Id, string Name, long Length, bool Clipboard = false,
-	bool ClipboardImage = false);
+	bool ClipboardImage = false, bool Automatic = false);

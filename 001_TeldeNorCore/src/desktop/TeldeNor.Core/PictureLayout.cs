@@ -1,5 +1,7 @@
 namespace TeldeNor.Core;
 
+public enum PictureMode { Fit, Fill, Stretch, Pixels }
+
 public static class PictureLayout
 {
     // The width and height an image takes when you draw it in this mode.

@@ -1,5 +1,15 @@
 namespace TeldeNor.Core;
 
+// Waiting for an answer (either side), running, or how it ended.
+public enum TransferPhase
+{
+    Pending, Opening = Pending, Waiting = Pending, Paused = Pending,
+    Active, InProgress = Active,
+    Saved, Completed = Saved,
+    Rejected, Declined = Rejected,
+    Cancelled, Failed, ConnectionLost
+}
+
 // A transfer that happened, as the Transfers tab shows it.
 public sealed record SessionTransfer(
     OfferedFile File, bool Incoming, DateTimeOffset Started,
