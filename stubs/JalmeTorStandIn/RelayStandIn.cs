@@ -1,12 +1,13 @@
 // Stand-in for the JalmeTor relay: device IDs by key, presence, and the pairing of a
-// host/{id} socket with a viewer/{id} socket, forwarding binary messages both ways.
+// host/{id} socket with a viewer/{id} socket, forwarding binary messages both ways,
+// and messages between devices (RelayChats.cs).
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 
 namespace JalmeTor.StandIn;
 
-internal sealed class RelayStandIn
+internal sealed partial class RelayStandIn
 {
     private const string KeyHeader = "X-TeldeNor-Device-Key";
     private readonly Lock gate = new();
@@ -30,6 +31,7 @@ internal sealed class RelayStandIn
         });
         relay.Map("/host/{id}", ServeHostAsync);
         relay.Map("/viewer/{id}", ServeViewerAsync);
+        MapChats(relay);
     }
 
     private IResult Register(HttpContext context)

@@ -91,7 +91,7 @@ public static class Relay
         return buffer[..result.Count];
     }
 
-    private static Uri HttpUri(Uri endpoint, string path)
+    internal static Uri HttpUri(Uri endpoint, string path)
     {
         if (!endpoint.IsAbsoluteUri || endpoint.UserInfo.Length != 0 || endpoint.Query.Length != 0 ||
             endpoint.Fragment.Length != 0 || !endpoint.AbsolutePath.EndsWith('/') ||
@@ -101,7 +101,7 @@ public static class Relay
         return new Uri(endpoint, path);
     }
 
-    private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false })
+    internal static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false })
     {
         Timeout = TimeSpan.FromSeconds(12)
     };
