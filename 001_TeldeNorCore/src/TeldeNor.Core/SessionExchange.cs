@@ -35,6 +35,12 @@ public sealed class SessionExchange(
 
     public bool Available => allowTransfers && Connected;
 
+    // Where files received for the clipboard go, and the S3Drive folder shared with TeldeNor.
+    public string ReceivedFileDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TeldeNor", "Входящие из буфера");
+    public string S3DriveDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "S3Drive", "TeldeNor", "Общие файлы");
+
     public event Action? Ready;
     public event Action<OfferedFile>? FileOffered;
 

@@ -261,6 +261,7 @@ public partial class MainWindow : Window
             TransferPhase.Declined => "Отклонена",
             TransferPhase.Cancelled => "Отменена",
             TransferPhase.Failed => "Ошибка",
+            TransferPhase.ConnectionLost => "Связь прервана",
             _ => null
         };
         return new(row.Started, row.Incoming ? "\uE896" : "\uE898", row.File.Name, subtitle, null, outcome,

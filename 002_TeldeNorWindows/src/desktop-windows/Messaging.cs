@@ -13,6 +13,6 @@ public partial class MainWindow
         public StackPanel Bubbles { get; set; } = null!;
         public ScrollViewer Scroll { get; set; } = null!;
         public TextBlock Header { get; set; } = null!;
-        public List<(string, bool)> Messages { get; } = new();
+        public List<(string Text, bool Own)> Messages { get; } = new();
     }
 }

@@ -170,11 +170,24 @@ internal sealed class LanHost : IDisposable {
         }
         Task reading = readCommands();
         Task writing = Task.Run(async () => {
-            var encoder = new FrameCodec();
+            MonitorState? advertised = null;
             while (!linked.IsCancellationRequested) {
-                byte[] bytes = tunedCapture is null ? capture((Quality)sessionQuality) : tunedCapture(new(
-                    (Quality)sessionQuality, tuningValue < 0 ? -1 : tuningValue % 128, tuningValue < 0 ? 0 : tuningValue / 128));
-                await writeEnvelope(encoder.Prepare(bytes), linked.Token).ConfigureAwait(false);
+                long started = Environment.TickCount64;
+                int value = Volatile.Read(ref tuningValue);
+                VideoTuning tuning = value < 0 ? VideoTuning.Default : new(value % 128, value >= 128);
+                byte[] bytes;
+                if (monitors is not null) {
+                    (MonitorState? state, bytes) = monitors.Capture(tuning, input);
+                    advertised = state ?? advertised;
+                    if (advertised is not null && exchange!.MonitorsAvailable) {
+                        await send(Message.MonitorState, advertised.Encode(), linked.Token).ConfigureAwait(false);
+                        advertised = null;
+                    }
+                }
+                else bytes = tunedCapture is null ? capture((Quality)sessionQuality) : tunedCapture(tuning);
+                await send(Message.Frame, bytes, linked.Token).ConfigureAwait(false);
+                int pause = 1000 / tuning.TargetFramesPerSecond - (int)(Environment.TickCount64 - started);
+                if (pause > 0) await Task.Delay(pause, linked.Token).ConfigureAwait(false);
             }
         }, linked.Token);
         Task first = await Task.WhenAny(reading, writing).ConfigureAwait(false);

@@ -201,9 +201,11 @@ public partial class MainWindow : Window
                         ? "Управление разрешено"
                         : "Только просмотр";
                     UpdateExchangeButtons();
+                    if (session.Exchange is { } exchange) AttachExchange(exchange);
+                    Remember(id);
+                    if (remember) desktopVault?.Remember(id, credential);
                 }),
-                payload => Dispatcher.Invoke(() =>
-                    chat.Receive(payload, homeAccount.Identity.Label, id, remember ? credential : null)),
+                payload => Dispatcher.InvokeAsync(() => RenderFrame(payload)).Task,
                 homeAccount.Identity.Label);
         }
         catch (OperationCanceledException)
@@ -308,7 +310,7 @@ public partial class MainWindow : Window
             button.Style = (Style)FindResource(Equals(button.Tag, mode.ToString()) ? "Primary" : typeof(System.Windows.Controls.Button));
         RenderOptions.SetBitmapScalingMode(
             RemoteImage,
-            mode == TeldeNor.Core.PictureMode.Pixel
+            mode == TeldeNor.Core.PictureMode.Pixels
                 ? BitmapScalingMode.NearestNeighbor
                 : BitmapScalingMode.HighQuality);
     }

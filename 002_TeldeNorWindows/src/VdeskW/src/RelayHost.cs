@@ -22,6 +22,14 @@ internal sealed partial class RelayHost : IDisposable
         Action<RelayHostState> status, Func<Quality, byte[]>? capture = null, Func<ISessionInput>? input = null,
         Action<Exception>? fatal = null, Action<SessionExchange>? onExchange = null, Func<MonitorSession>? monitorSession = null)
     {
+        this.endpoint = endpoint;
+        this.policy = policy;
+        this.approval = approval;
+        this.status = status;
+        this.capture = capture ?? ScreenCapture.Capture;
+        this.input = input ?? (() => new RemoteInput());
+        this.onExchange = onExchange;
+        this.monitorSession = monitorSession ?? (() => new MonitorSession());
         run = Task.Run(async () =>
         {
             try { await RunAsync(stop.Token).ConfigureAwait(false); }

@@ -57,11 +57,4 @@ public partial class MainWindow
         List<SessionRecord> Sessions,
         List<SessionTransfer> Transfers,
         double? Left,
-        double? Top);
-
-    private sealed partial record MessageNotice(
-        string Signature,
-        string Title,
-        Func<Task> Show,
-        Func<bool> Visible);
-}
+        double? Top);}

@@ -39,7 +39,7 @@ public partial class MainWindow
         {
             if (new FileInfo(dialog.FileName).Length > 20_000_000) throw new IOException();
             BitmapImage image = ReadBitmap(dialog.FileName, 480);
-            history.SetCover(id, EncodeCover(image), overwrite: true);
+            history.SetCover(id, EncodeCover(image), custom: true);
             RenderDevices();
             RefreshPresence();
         }
@@ -279,7 +279,7 @@ public partial class MainWindow
                 Title = "Сохранить файл",
             };
             if (dialog.ShowDialog(this) != true) return;
-            await exchange.AcceptFileAsync(offer.Id, dialog.FileName);
+            await exchange.RespondToFileAsync(offer.Id, dialog.FileName);
         });
     }
 

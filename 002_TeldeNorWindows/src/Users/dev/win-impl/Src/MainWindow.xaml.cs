@@ -157,7 +157,7 @@ public partial class MainWindow
         if (host is not null || policy is null) return;
         int generation = ++hostGeneration;
         host = new RelayHost(endpoint, policy,
-            (code, sender, ct) => Dispatcher.InvokeAsync(() => RequestApprovalAsync(code, ct, sender)).Task.Unwrap(),
+            (code, sender, ct) => Dispatcher.InvokeAsync(() => RequestApprovalAsync(code, sender, ct)).Task.Unwrap(),
             state => Dispatcher.InvokeAsync(() => { if (generation == hostGeneration) ShowHostState(state); }),
             null, null,
             _ => Dispatcher.InvokeAsync(() =>
@@ -298,7 +298,7 @@ public partial class MainWindow
                 Renderer = new WF.ToolStripProfessionalRenderer(new TrayColors()) };
             menu.Items.Add("Открыть TeldeNor", null, (_, _) => RestoreWindow());
             menu.Items.Add("Сообщения", null, (_, _) => RestoreMessages());
-            menu.Items.Add("Журнал сеансов", null, (_, _) => OpenSessionJournal());
+            menu.Items.Add("Журнал сеансов", null, (_, _) => OpenSessionJournal(false));
             menu.Items.Add("Файлы сеанса", null, (_, _) => { RestoreWindow(); ShowExchange(this, new RoutedEventArgs()); });
             menu.Items.Add(new WF.ToolStripSeparator());
             menu.Items.Add("Выход", null, (_, _) => ExitApplication());
