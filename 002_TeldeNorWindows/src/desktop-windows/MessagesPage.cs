@@ -21,6 +21,8 @@ public partial class MainWindow
         chat.MessageReceived += ShowMessageNotification;
         chatTimer.Tick += async (_, _) => await RunChat(() => chat.RefreshAsync());
         chatTimer.Start();
+        Activated += (_, _) => UpdateChatVisibility();
+        Deactivated += (_, _) => UpdateChatVisibility();
     }
 
     void UpdateChatVisibility()

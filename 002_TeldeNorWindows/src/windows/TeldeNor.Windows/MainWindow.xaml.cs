@@ -57,4 +57,5 @@ public partial class MainWindow
         List<SessionRecord> Sessions,
         List<SessionTransfer> Transfers,
         double? Left,
-        double? Top);}
+        double? Top);
+}
