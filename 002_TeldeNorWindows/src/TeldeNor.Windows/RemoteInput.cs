@@ -42,7 +42,7 @@ internal sealed class RemoteInput : ISessionInput
             case Message.MouseWheel when data.Length == 2:
                 Mouse(Wheel, BinaryPrimitives.ReadInt16BigEndian(data), 0, 0);
                 break;
-            case Message.Key when data is [> 7, <= 1]:
+            case Message.Key when data is [_, <= 1]:
                 if (data[1] == 1) keys.Add(data[0]); else keys.Remove(data[0]);
                 Keyboard(data[0], 0, data[1] == 0 ? KeyUp : 0);
                 break;
