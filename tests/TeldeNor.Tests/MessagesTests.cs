@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Net;
 using TeldeNor.Core;
 
 namespace TeldeNor.Tests;
@@ -71,5 +72,30 @@ public sealed class MessagesTests
         ];
         foreach (AndroidRelease release in bad)
             Assert.Throws<IOException>(() => AndroidReleaseFeed.Validate(release));
+    }
+
+    [Fact]
+    public async Task PacketsRoundTripAndOversizedOrCutOnesAreRefused()
+    {
+        var stream = new MemoryStream();
+        await Wire.WriteAsync(stream, Message.Key, [0x41, 1], default);
+        stream.Position = 0;
+        Packet packet = await Wire.ReadAsync(stream, 2, default);
+        Assert.Equal(Message.Key, packet.Type);
+        Assert.Equal([0x41, 1], packet.Data);
+        stream.Position = 0;
+        await Assert.ThrowsAsync<InvalidDataException>(() => Wire.ReadAsync(stream, 1, default).AsTask());
+        await Assert.ThrowsAsync<EndOfStreamException>(() => Wire.ReadAsync(new MemoryStream(stream.ToArray()[..6]), 2, default).AsTask());
+        Assert.Equal(Wire.ConfirmationCode([1, 2], [3]), new Invitation(IPAddress.Loopback, 1, [1, 2]).Code([3]));
+        Assert.NotEqual(Wire.ConfirmationCode([1, 2], [3]), Wire.ConfirmationCode([1, 2], [4]));
+    }
+
+    [Fact]
+    public void InvitationsAcceptOnlyLocalNetworkAddresses()
+    {
+        Assert.All(new[] { "127.0.0.1", "10.1.2.3", "172.20.0.5", "192.168.0.7", "169.254.1.1", "fe80::1", "::ffff:192.168.0.7" },
+            address => Assert.True(Invitation.IsLocal(IPAddress.Parse(address)), address));
+        Assert.All(new[] { "8.8.8.8", "172.32.0.1", "2001:db8::1", "::ffff:8.8.8.8" },
+            address => Assert.False(Invitation.IsLocal(IPAddress.Parse(address)), address));
     }
 }
