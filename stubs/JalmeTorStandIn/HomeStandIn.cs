@@ -209,7 +209,7 @@ internal sealed partial class HomeStandIn(string apkDirectory, TimeSpan accessLi
         var newest = (Directory.Exists(apkDirectory) ? Directory.GetFiles(apkDirectory) : [])
             .Select(path => (Path: path, Match: ApkName().Match(Path.GetFileName(path))))
             .Where(item => item.Match.Success && Version.TryParse(item.Match.Groups[1].Value, out _))
-            .MaxBy(item => Version.Parse(item.Match.Groups[1].Value));
+            .OrderByDescending(item => Version.Parse(item.Match.Groups[1].Value)).FirstOrDefault();
         if (newest.Path is null) return Results.NotFound();
         var version = Version.Parse(newest.Match.Groups[1].Value);
         using var file = File.OpenRead(newest.Path);

@@ -70,9 +70,10 @@ public sealed class SessionTests(StandInFixture standIn) : IDisposable
         await Until(() => viewer.Monitors);
         viewer.Pointer(0.5, 0.25);
         viewer.Key(0x41, true);
-        await Until(() => input.Packets.Any(packet => packet.Type == Message.Key) ? input : null);
-        Assert.Equal([(Message.MouseMove, new byte[] { 0x80, 0x00, 0x40, 0x00 }), (Message.Key, new byte[] { 0x41, 1 })],
-            input.Packets.Where(packet => packet.Type != Message.MonitorReset).Select(packet => (packet.Type, packet.Data)));
+        viewer.Release();
+        await Until(() => input.Packets.Any(packet => packet.Type == Message.Key) && input.Packets.Last().Type == Message.Release ? input : null);
+        Assert.Equal([(Message.MouseMove, new byte[] { 0x80, 0x00, 0x40, 0x00 }), (Message.Key, new byte[] { 0x41, 1 }), (Message.Release, [])],
+            input.Packets.SkipWhile(packet => packet.Type == Message.MonitorReset).Select(packet => (packet.Type, packet.Data)));
 
         SessionExchange viewerExchange = await Until(() => viewer.Exchange is { ChatAvailable: true } exchange && hostExchange is { ChatAvailable: true } ? exchange : null);
         var chat = new TaskCompletionSource<string>();

@@ -22,7 +22,7 @@ public enum Message : byte
     Pointer, MouseMove = Pointer,
     Button, MouseButton = Button,
     Scroll, MouseWheel = Scroll,
-    Key, Text, Release, MonitorReset, Clipboard
+    Key, Text, Release, MonitorReset = Release, Clipboard
 }
 
 public readonly record struct Packet(Message Type, byte[] Data);

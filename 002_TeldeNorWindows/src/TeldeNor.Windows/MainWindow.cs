@@ -327,7 +327,10 @@ public partial class MainWindow : Window
         {
             RestoreMessages();
             if (MessagesPage.IsVisible)
+            {
+                chatDevice = null;
                 await chat.OpenAsync(row.Summary.Id);
+            }
         }));
     }
 

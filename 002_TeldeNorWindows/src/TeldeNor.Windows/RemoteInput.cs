@@ -53,7 +53,7 @@ internal sealed class RemoteInput : ISessionInput
                     Keyboard(0, character, Unicode | KeyUp);
                 }
                 break;
-            case Message.Release or Message.MonitorReset:
+            case Message.Release:
                 ReleaseAll();
                 break;
         }

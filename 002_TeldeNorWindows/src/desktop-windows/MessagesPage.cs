@@ -11,8 +11,13 @@ namespace TeldeNor.Windows;
 // The Messages page: chats between devices through the relay (SupportChat).
 public partial class MainWindow
 {
-    // A device chosen to write to before a chat with it exists.
-    string? chatDevice;
+    // A device chosen to write to before a chat with it exists; while it is, no chat is shown.
+    string? chatDevice
+    {
+        get => composing;
+        set { composing = value; UpdateChatVisibility(); }
+    }
+    string? composing;
 
     void InitializeChat()
     {
@@ -28,7 +33,7 @@ public partial class MainWindow
     void UpdateChatVisibility()
     {
         chat.Viewing = IsVisible && IsActive && WindowState != WindowState.Minimized
-            && HomeShell.Visibility == Visibility.Visible && MessagesPage.Visibility == Visibility.Visible;
+            && HomeShell.Visibility == Visibility.Visible && MessagesPage.Visibility == Visibility.Visible && chatDevice is null;
     }
 
     async void ShowMessages(object? sender, RoutedEventArgs e)
@@ -141,8 +146,8 @@ public partial class MainWindow
     {
         try
         {
-            await action();
             ChatStatus.Text = "";
+            await action();
             return true;
         }
         catch (Exception error) when (error is IOException or HttpRequestException or InvalidOperationException

@@ -112,8 +112,13 @@ public partial class MainWindow
                 _ = WithExchangeStatus(() => SendWindowsClipboard(exchange));
         });
         exchange.FileSaved += file => Dispatcher.InvokeAsync(() => lastReceivedFile = file);
-        exchange.ClipboardFileSaved += file => Dispatcher.InvokeAsync(() =>
+        exchange.ClipboardFileSaved += message => Dispatcher.InvokeAsync(() =>
         {
+            if (lastReceivedFile is not { } file || message != $"Файл «{file}» получен и добавлен в буфер.")
+            {
+                NotifyTray("TeldeNor · Буфер обмена", message, false);
+                return;
+            }
             try
             {
                 UiClipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { file });
@@ -236,7 +241,7 @@ public partial class MainWindow
         exchangeWindow = window;
         void SetStatus(string text)
         {
-            status.Text = text;
+            Dispatcher.InvokeAsync(() => status.Text = text);
         }
 
         exchange.Progress += SetStatus;
@@ -278,7 +283,11 @@ public partial class MainWindow
                 OverwritePrompt = true,
                 Title = "Сохранить файл",
             };
-            if (dialog.ShowDialog(this) != true) return;
+            if (dialog.ShowDialog(this) != true)
+            {
+                await exchange.RespondToFileAsync(offer.Id, null);
+                return;
+            }
             await exchange.RespondToFileAsync(offer.Id, dialog.FileName);
         });
     }
