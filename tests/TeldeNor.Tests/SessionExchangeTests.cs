@@ -66,6 +66,10 @@ public sealed class SessionExchangeTests : IDisposable
         Assert.Equal((TransferPhase.Completed, 20_000L, false), (viewerTransfers.Last().Phase, viewerTransfers.Last().Bytes, viewerTransfers.Last().CanCancel));
         await Until(() => hostTransfers.LastOrDefault()?.Phase == TransferPhase.Saved);
         Assert.True(hostTransfers.First() is { Phase: TransferPhase.Waiting, Incoming: true, CanCancel: true });
+
+        // Saved again under the same name, as the Save dialog allows after asking to replace.
+        await viewer.SendFileAsync("отчёт.bin", new MemoryStream(content[..100]), 100);
+        Assert.Equal(content[..100], File.ReadAllBytes(saved!));
     }
 
     [Fact]
@@ -86,6 +90,24 @@ public sealed class SessionExchangeTests : IDisposable
         Assert.Equal(TransferPhase.Cancelled, viewerTransfers.Last().Phase);
         Assert.Equal(TransferPhase.Cancelled, hostTransfers.Last().Phase);
         Assert.False(viewerTransfers.Last().CanCancel);
+    }
+
+    [Fact]
+    public async Task OfferToASideWithoutTransfersIsDeclined()
+    {
+        Channel<byte[]> toViewOnly = Channel.CreateUnbounded<byte[]>(), back = Channel.CreateUnbounded<byte[]>();
+        using SessionExchange sender = new((bytes, ct) => toViewOnly.Writer.WriteAsync(bytes, ct), lifetime.Token);
+        using SessionExchange viewOnly = new((bytes, ct) => back.Writer.WriteAsync(bytes, ct), lifetime.Token, allowTransfers: false);
+        viewOnly.FileOffered += _ => { };
+        SessionTransfer? last = null;
+        sender.TransferChanged += transfer => last = transfer;
+        _ = Pump(toViewOnly, viewOnly);
+        _ = Pump(back, sender);
+        await sender.ProbeAsync();
+        await Until(() => sender.Available);
+
+        await sender.SendFileAsync("a.txt", new MemoryStream([1, 2, 3]), 3);
+        Assert.Equal(TransferPhase.Declined, last?.Phase);
     }
 
     [Fact]

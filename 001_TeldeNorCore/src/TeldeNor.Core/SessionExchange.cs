@@ -230,14 +230,15 @@ public sealed class SessionExchange(
                 lock (state)
                 {
                     if (incoming?.Stream is not { } stream) break;
-                    offer = incoming.Offer;
+                    offer = incoming.Offer with { Clipboard = incoming.Offer.Clipboard || incoming.PlaceOnClipboard };
                     byte[] expected = incoming.Digest.GetCurrentHash();
                     rejected = incoming.Written != offer.Length
                         || !expected.AsSpan().SequenceEqual(bytes.AsSpan(1));
                     if (!rejected)
                     {
                         stream.Flush(flushToDisk: true);
-                        saved = incoming.Complete();
+                        try { saved = incoming.Complete(); }
+                        catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { rejected = true; }
                     }
                     finished = incoming.Snapshot(rejected ? TransferPhase.Failed : TransferPhase.Saved);
                     incoming.Dispose();
@@ -327,14 +328,14 @@ public sealed class SessionExchange(
         if (offer.ClipboardImage && (!receiveClipboardImages || !offer.Clipboard
             || offer.Length is < 24 or > MaximumClipboardImageBytes))
         {
-            await SendAsync(Kind.Reject, PacketFor(offer.Id)).ConfigureAwait(false);
+            await send([(byte)Kind.Reject, .. PacketFor(offer.Id)], lifetime).ConfigureAwait(false);
             return;
         }
         Action<OfferedFile>? offered = FileOffered;
         bool accepted;
         lock (state)
         {
-            accepted = incoming is null && offered is not null;
+            accepted = allowTransfers && incoming is null && offered is not null;
             if (accepted)
             {
                 incoming = new Incoming(offer);
@@ -347,7 +348,7 @@ public sealed class SessionExchange(
         }
         else
         {
-            await SendAsync(Kind.Reject, PacketFor(offer.Id)).ConfigureAwait(false);
+            await send([(byte)Kind.Reject, .. PacketFor(offer.Id)], lifetime).ConfigureAwait(false);
         }
     }
 
@@ -569,7 +570,7 @@ public sealed class SessionExchange(
         public void Start(string temp, string path, FileStream stream)
         { temporary = temp; destination = path; Stream = stream; }
         public string Complete()
-        { Stream!.Dispose(); Stream = null; File.Move(temporary!, destination!, false); temporary = null; return destination!; }
+        { Stream!.Dispose(); Stream = null; File.Move(temporary!, destination!, true); temporary = null; return destination!; }
         public void Dispose() { Stream?.Dispose(); Digest.Dispose(); try { if (temporary is not null) File.Delete(temporary); } catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { } }
     }
     private sealed record Outgoing(Guid Id) : IDisposable
