@@ -399,9 +399,9 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    status.Text = error;
                     digits.Clear();
                     Render();
+                    status.Text = error;
                 }
             }
             finally

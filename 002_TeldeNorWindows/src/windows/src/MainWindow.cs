@@ -218,13 +218,10 @@ public partial class MainWindow
         });
         panel.Children.Add(ExchangeAction("Отправить текст",
             () => SendWindowsClipboard(exchange), status));
-        panel.Children.Add(ExchangeAction("Получить текст", () =>
+        panel.Children.Add(ExchangeAction("Получить текст", async () =>
         {
-            if (!UiClipboard.ContainsText()) throw new FormatException(
-                "Полученный TeldeNor текст ещё не дошёл.");
-            UiClipboard.SetText(UiClipboard.GetText());
-            status.Text = "Получен последний текст сеанса.";
-            return Task.CompletedTask;
+            await exchange.RequestClipboardAsync();
+            status.Text = "Запрос отправлен другому участнику сеанса.";
         }, status));
         panel.Children.Add(status);
         Window window = new()
