@@ -239,11 +239,11 @@ public partial class MainWindow : Window
             string role = record.Permission == Access.Control ? "Управление" : "Просмотр";
             string path = record.Method == AccessPath.Attended ? "Подтверждено на ПК" : "По отдельному паролю";
             bool live = ReferenceEquals(liveSession, record);
-            string live_guest = live ? activeGuest : record.Guest;
-            string title = !string.IsNullOrWhiteSpace(live_guest) ? live_guest
+            string guest = live ? activeGuest : record.Guest;
+            string title = !string.IsNullOrWhiteSpace(guest) ? guest
                 : record.Code is { Length: > 0 } code ? "Гость " + code : "Удалённое устройство";
             string subtitle = role + " · " + path;
-            if (!string.IsNullOrWhiteSpace(live_guest) && record.Code is { Length: > 0 })
+            if (!string.IsNullOrWhiteSpace(guest) && record.Code is { Length: > 0 })
                 subtitle += " · " + record.Code;
             yield return new(record.Started, "\uE7F4", title, subtitle,
                 record.Ended is { } ended ? Duration(ended - record.Started) : null,

@@ -272,9 +272,9 @@ public partial class MainWindow
             using var data = qr.CreateQrCode(uri.AbsoluteUri, QRCodeGenerator.ECCLevel.M);
             using var png = new PngByteQRCode(data);
             using var stream = new MemoryStream(png.GetGraphic(7));
-            var image2 = new BitmapImage();
-            image2.BeginInit(); image2.CacheOption = BitmapCacheOption.OnLoad; image2.StreamSource = stream; image2.EndInit();
-            image.Source = image2; image.Visibility = Visibility.Visible;
+            var bitmap = new BitmapImage();
+            bitmap.BeginInit(); bitmap.CacheOption = BitmapCacheOption.OnLoad; bitmap.StreamSource = stream; bitmap.EndInit();
+            image.Source = bitmap; image.Visibility = Visibility.Visible;
             status.Text = "Наведите камеру телефона. APK " + release.VersionName;
             var open = IndicatorAction("Открыть ссылку на APK", () => OpenAccountUri(uri));
             open.Style = (Style)FindResource("Primary");
