@@ -458,7 +458,7 @@ public sealed class SessionExchange(
         => SendTextAsync(Kind.Chat, text, 500);
 
     public ValueTask SendGuestAsync(string name)
-        => SendTextAsync(Kind.Guest, name, 80);
+        => SendTextAsync(Kind.Guest, name, SenderIdentity.LabelLimit);
 
     private ValueTask SendTextAsync(Kind kind, string value, int limit)
     {

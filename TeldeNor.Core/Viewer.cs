@@ -186,8 +186,8 @@ public sealed class Viewer : IDisposable {
   }
   public void Pointer(double x, double y) {
     byte[] payload = new byte[4];
-    BinaryPrimitives.WriteUInt16BigEndian(payload, (ushort)Math.Round(Math.Clamp(x, 0, 1) * 65535));
-    BinaryPrimitives.WriteUInt16BigEndian(payload.AsSpan(2), (ushort)Math.Round(Math.Clamp(y, 0, 1) * 65535));
+    BinaryPrimitives.WriteUInt16BigEndian(payload, (ushort)Math.Round(Math.Clamp(x, 0, 1) * ushort.MaxValue));
+    BinaryPrimitives.WriteUInt16BigEndian(payload.AsSpan(2), (ushort)Math.Round(Math.Clamp(y, 0, 1) * ushort.MaxValue));
     Queue(Message.Pointer, payload);
   }
   public void Button(byte button, bool down) => Queue(Message.Button, [button, down ? (byte)1 : (byte)0]);

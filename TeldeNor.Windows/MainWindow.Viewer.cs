@@ -129,7 +129,7 @@ public partial class MainWindow : Window
     {
         if (RememberViewerPassword is null) return;
         RememberViewerPassword.IsEnabled = desktopVault?.Enabled == true
-            && length is >= 16 and <= 128;
+            && length is >= 16 and <= TeldeNor.Core.Relay.MaximumPasswordLength;
         if (!RememberViewerPassword.IsEnabled) RememberViewerPassword.IsChecked = false;
     }
     private void InviteKeyDown(object sender, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Enter) Connect(sender, e); }
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
     private void Wheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
     {
         if (viewer?.Access != TeldeNor.Core.Access.Control || !SendPointer(e)) return;
-        viewer.Scroll((short)Math.Clamp(e.Delta, -32768, 32767));
+        viewer.Scroll((short)Math.Clamp(e.Delta, short.MinValue, short.MaxValue));
         e.Handled = true;
     }
     private void ViewerKeyDown(object sender, System.Windows.Input.KeyEventArgs e) => SendKey(e, true);

@@ -66,7 +66,7 @@ internal sealed class RelayAccess
             if (Relay.IsCode(credential) && until > now
                 && CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(credential),
                     Encoding.ASCII.GetBytes(code))) return AccessPath.Attended;
-            if (credential.Length is >= 16 and <= 128 && profile.Salt is { } salt && profile.PasswordHash is { } expected)
+            if (credential.Length is >= 16 and <= Relay.MaximumPasswordLength && profile.Salt is { } salt && profile.PasswordHash is { } expected)
             {
                 var hash = PasswordHash(credential, salt);
                 try { if (CryptographicOperations.FixedTimeEquals(hash, expected)) return AccessPath.Unattended; }
@@ -79,7 +79,7 @@ internal sealed class RelayAccess
 
     internal void Enable(string password)
     {
-        if (password.Length is < 16 or > 128 || string.IsNullOrWhiteSpace(password))
+        if (password.Length is < 16 or > Relay.MaximumPasswordLength || string.IsNullOrWhiteSpace(password))
             throw new FormatException("Укажите отдельный пароль из 16–128 символов.");
         var salt = RandomNumberGenerator.GetBytes(32);
         var hash = PasswordHash(password, salt);
