@@ -76,8 +76,7 @@ public sealed class HomeClient {
    async Task<T> SendAsync<T>(HttpRequestMessage request,CancellationToken ct){
       using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(18));
       using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,timeout.Token).ConfigureAwait(false);
-      var stream=await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
-      await using var _=stream;
+      await using var stream=await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
       var buffer=new byte[32*1024+1];
       var length=await stream.ReadAtLeastAsync(buffer.AsMemory(),buffer.Length,false,timeout.Token).ConfigureAwait(false);
       if(!response.IsSuccessStatusCode){

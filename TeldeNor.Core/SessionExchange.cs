@@ -413,7 +413,7 @@ public sealed class SessionExchange(
         }
     }
 
-    private byte FeatureFlags => (byte)((int)(ChatFlag | AudioFlag)
+    private byte FeatureFlags => (byte)(ChatFlag | AudioFlag
         | (allowTransfers ? FileRequestFlag : 0)
         | (allowMonitors ? MonitorFlag : 0)
         | (allowTransfers && receiveClipboardImages

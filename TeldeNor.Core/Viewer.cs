@@ -141,8 +141,7 @@ public sealed class Viewer : IDisposable {
         monitorChanging = false;
       }
       advertised = null;
-      Action<MonitorState>? changed = MonitorsChanged;
-      changed?.Invoke(state);
+      MonitorsChanged?.Invoke(state);
     }
   }
 

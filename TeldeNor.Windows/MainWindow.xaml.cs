@@ -194,10 +194,10 @@ public partial class MainWindow
         audio.Click += ToggleSessionAudio;
         menu.Items.Add(audio);
         menu.Items.Add(new Separator());
-        AddCommand("Alt + Tab · Переключить окно", new[] {(byte)0x12, (byte)0x09});
-        AddCommand("Ctrl + Shift + Esc · Диспетчер задач", new[] {(byte)0x11, (byte)0x10, (byte)0x1B});
-        AddCommand("Win + R · Выполнить", new[] {(byte)0x5B, (byte)0x52});
-        AddCommand("Alt + F4 · Закрыть окно", new[] {(byte)0x12, (byte)0x73});
+        AddCommand("Alt + Tab · Переключить окно", [0x12, 0x09]);
+        AddCommand("Ctrl + Shift + Esc · Диспетчер задач", [0x11, 0x10, 0x1B]);
+        AddCommand("Win + R · Выполнить", [0x5B, 0x52]);
+        AddCommand("Alt + F4 · Закрыть окно", [0x12, 0x73]);
         menu.Items.Add(new MenuItem { Header = "Ctrl + Alt + Del · Защищённое сочетание Windows", IsEnabled = false });
         menu.Items.Add(new Separator());
         var save = new MenuItem { Header = "Получить файл из буфера", IsEnabled = exchange?.FileRequestAvailable == true };

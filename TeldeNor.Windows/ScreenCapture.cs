@@ -31,7 +31,7 @@ internal static class ScreenCapture
         {
             ImageCodecInfo jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
             using var parameters = new EncoderParameters(1);
-            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)tuning.JpegQuality);
+            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, tuning.JpegQuality);
             (scaled ?? screen).Save(output, jpeg, parameters);
         }
         return output.ToArray();

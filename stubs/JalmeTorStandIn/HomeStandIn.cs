@@ -57,7 +57,7 @@ internal sealed partial class HomeStandIn(string apkDirectory, TimeSpan accessLi
         }));
         app.MapGet(App + "me", (HttpContext context) => Authorized(context, session => Json(new { AccountId = session.Account.Id })));
         app.MapGet(App + "profile", (HttpContext context) => Authorized(context, session => Profile(session.Account)));
-        app.MapPut(App + "profile", (Delegate)(async (HttpContext context) =>
+        app.MapPut(App + "profile", async (HttpContext context) =>
         {
             var body = await Read<Sender>(context);
             return Authorized(context, session =>
@@ -67,13 +67,13 @@ internal sealed partial class HomeStandIn(string apkDirectory, TimeSpan accessLi
                 lock (gate) session.Account.SenderName = name;
                 return Profile(session.Account);
             });
-        }));
-        app.MapPost(App + "connections", (Delegate)(async (HttpContext context) =>
+        });
+        app.MapPost(App + "connections", async (HttpContext context) =>
         {
             var body = await Read<Connections>(context);
             return Authorized(context, session => body?.Cards is null ? Error(HttpStatusCode.UnprocessableEntity, "cards_required")
                 : Json(new { Cards = Merge(session.Account, body.Cards) }));
-        }));
+        });
         app.MapPost(App + "folder", (HttpContext context) => Authorized(context, session =>
         {
             lock (gate) session.Account.Folder = true;

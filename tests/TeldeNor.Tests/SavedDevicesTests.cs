@@ -22,7 +22,7 @@ public sealed class SavedDevicesTests : IDisposable
         var reloaded = new DeviceHistory(directory);
         Assert.Equal(["123456789", "987654321"], reloaded.Saved.Select(device => device.Id));
         SavedDevice first = reloaded.Saved[0];
-        Assert.Equal(("Бухгалтерия", "ООО Ромашка", (string?)null, true),
+        Assert.Equal(("Бухгалтерия", "ООО Ромашка", null, true),
             (first.Name, first.Company, first.Note, first.CustomCover));
         Assert.Equal([1, 2, 3, 4], File.ReadAllBytes(reloaded.Cover("123456789")));
         Assert.Throws<FormatException>(() => reloaded.UpdateDetails("123456789", "", "", ""));
