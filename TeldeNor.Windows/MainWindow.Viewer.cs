@@ -94,14 +94,10 @@ public partial class MainWindow : Window
         catch (Exception) { SettingsMessage.Text = "Не удалось сохранить настройки доступа."; }
     }
 
-    // host
-
     private void Approve(object sender, RoutedEventArgs e)
         => approval?.TrySetResult(GrantInput.IsChecked == true ? TeldeNor.Core.Access.Control : TeldeNor.Core.Access.View);
     private void Reject(object sender, RoutedEventArgs e)
         => approval?.TrySetResult(TeldeNor.Core.Access.None);
-
-    // viewer
 
     private void CopyInvite(object sender, RoutedEventArgs e)
     {
